@@ -231,8 +231,8 @@ namespace PelsaZo.kiss.CustomErrors {
 			bool									rValue = false;
 			try { 
 				if (!string.IsNullOrEmpty(fileName)) {
-					// The path is lower-cased and trimmed before the lookup.
-					rValue	= new FileInfo(fileName.ToLower().Trim()).Exists;
+					// The path is trimmed and looked up as given.
+					rValue	= new FileInfo(fileName.Trim()).Exists;
 				}
 			} catch (Exception ex) { 
 				throw ex;
@@ -307,7 +307,7 @@ namespace PelsaZo.kiss.CustomErrors {
 				// underscores. For example, if the short date is 3/14/2015, the name is
 				// CustomErrorDOManager_3_14_2015.log in the application folder, so each day gets
 				// its own file.
-				_FilePath							= _FolderName + CONST_BACK_SLASH + string.Format(CONST_LOG_FILE_NAME, CONST_CLASS_NAME + "_", DateTime.Now.ToShortDateString().Replace(CONST_FORWARD_SLASH, CONST_UNDERSCORE));
+				_FilePath							= Path.Combine(_FolderName, string.Format(CONST_LOG_FILE_NAME, CONST_CLASS_NAME + "_", DateTime.Now.ToShortDateString().Replace(CONST_FORWARD_SLASH, CONST_UNDERSCORE)));
 				rValue								= _FilePath;
 			} catch (Exception ex){ 
 				throw ex;
