@@ -13,7 +13,7 @@ namespace PelsaZo.kiss.CustomErrors.Tests {
 
 		// Each test starts from an empty list with no file for today.
 		public CustomErrorDOManagerTests() {
-			CustomErrorDOManager.Instance().DeleteTodaysLogFile();
+			Manager().DeleteTodaysLogFile();
 			Clear();
 		}
 
@@ -30,12 +30,16 @@ namespace PelsaZo.kiss.CustomErrors.Tests {
 			return new InvalidOperationException(message, new ArgumentException("inner", new IOException("inner inner")));
 		}
 
+		// Every field of the entry that Nested("disk full") logged on PI_DAY from Class.Method.
+		private static void AssertNested(CustomErrorVO vo) {
+			Assert.Equal(("Class", "Method", new InvalidOperationException().HResult, "disk full", "inner", "inner inner", PI_DAY), (vo.ErrorSourceClass, vo.ErrorSourceMethod, vo.HResult, vo.ErrorMessage, vo.InnerErrorMessage, vo.InnerInnerErrorMessage, vo.ErrorDateTime));
+		}
+
 		#region log
 		[Fact]
 		public void LogException_RecordsEveryField_AndIsTrueOnlyWhenSaved() {
 			Assert.False(Manager().LogException("Class", "Method", Nested("disk full"), PI_DAY, false));
-			CustomErrorVO vo = Manager().GetLastError().CustomErrorVO;
-			Assert.Equal(("Class", "Method", new InvalidOperationException().HResult, "disk full", "inner", "inner inner", PI_DAY), (vo.ErrorSourceClass, vo.ErrorSourceMethod, vo.HResult, vo.ErrorMessage, vo.InnerErrorMessage, vo.InnerInnerErrorMessage, vo.ErrorDateTime));
+			AssertNested(Manager().GetLastError().CustomErrorVO);
 
 			Assert.True(Manager().LogException("Class", "Method", new Exception("printer offline"), DateTime.Now, true));
 			Assert.True(File.Exists(Manager().GetFilePath()));
@@ -104,8 +108,7 @@ namespace PelsaZo.kiss.CustomErrors.Tests {
 			Assert.Empty(Manager());
 
 			Manager().LoadFromFile(filePath);
-			CustomErrorVO vo = Assert.Single(Manager().GetVOs());
-			Assert.Equal(("Class", "Method", new InvalidOperationException().HResult, "disk full", "inner", "inner inner", PI_DAY), (vo.ErrorSourceClass, vo.ErrorSourceMethod, vo.HResult, vo.ErrorMessage, vo.InnerErrorMessage, vo.InnerInnerErrorMessage, vo.ErrorDateTime));
+			AssertNested(Assert.Single(Manager().GetVOs()));
 
 			Manager().LoadFromFile(null);
 			Manager().LoadFromFile("");
