@@ -332,6 +332,9 @@ namespace PelsaZo.kiss.CustomErrors {
 
 				CloseFile(_FilePath);
 			} catch (Exception ex) {
+				if (streamWriter != null) {
+					streamWriter.Close();
+				}
 				CloseFile(_FilePath);
 				throw ex;
 			}
@@ -346,6 +349,8 @@ namespace PelsaZo.kiss.CustomErrors {
 		/// </summary>
 		public string LoadFromFile(string fileName) {
 			FileStream fs = null;
+			// Kept so that a file that can't be read leaves the shared instance as it was.
+			CustomErrorDOManager customErrorDOManager = _Instance;
 			try {
 				if (!string.IsNullOrEmpty(fileName)) {
 					if (FileExists(fileName)) {
@@ -363,6 +368,10 @@ namespace PelsaZo.kiss.CustomErrors {
 					}
 				}
 			} catch (Exception ex) {
+				if (fs != null) {
+					fs.Close();
+				}
+				_Instance							= customErrorDOManager;
 				CloseFile(_FilePath);
 				throw ex;
 			}

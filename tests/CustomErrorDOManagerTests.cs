@@ -113,6 +113,12 @@ namespace PelsaZo.kiss.CustomErrors.Tests {
 			Manager().LoadFromFile(null);
 			Manager().LoadFromFile("");
 			Assert.Single(Manager());
+
+			// A file that can't be read throws, leaves the list as it was and is let go.
+			File.WriteAllText(filePath, "<ArrayOfCustomErrorDO><CustomErrorDO>");
+			Assert.Throws<InvalidOperationException>(() => Manager().LoadFromFile(filePath));
+			Assert.Single(Manager());
+			new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 		}
 
 		[Fact]
