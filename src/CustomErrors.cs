@@ -307,7 +307,7 @@ namespace PelsaZo.kiss.CustomErrors {
 				// underscores. For example, if the short date is 3/14/2015, the name is
 				// CustomErrorDOManager_3_14_2015.log in the application folder, so each day gets
 				// its own file.
-				_FilePath							= Path.Combine(_FolderName, string.Format(CONST_LOG_FILE_NAME, CONST_CLASS_NAME + "_", DateTime.Now.ToShortDateString().Replace(CONST_FORWARD_SLASH, CONST_UNDERSCORE)));
+				_FilePath							= Path.Combine(_FolderName, string.Format(CONST_LOG_FILE_NAME, CONST_CLASS_NAME + CONST_UNDERSCORE, DateTime.Now.ToShortDateString().Replace(CONST_FORWARD_SLASH, CONST_UNDERSCORE)));
 				rValue								= _FilePath;
 			} catch (Exception ex){ 
 				throw ex;
